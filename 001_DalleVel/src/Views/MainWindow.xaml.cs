@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
             _info.Activate();
             return;
         }
-        _info = new ConsentWindow(analyticsOnly: false, store: _services.Store);
+        _info = new ConsentWindow(requireAcceptance: false, store: _services.Store);
         // Cleared on close so the next click opens a new window instead of activating a closed
         // one.
         _info.Closed += (_, _) => _info = null;
@@ -475,27 +475,7 @@ public sealed partial class MainWindow : Window
         CaptureStrip.Children.Clear();
         foreach (SiteCheckResult result in results)
         {
-            StackPanel panel = new() { Width = 240, Spacing = 4 };
-            panel.Children.Add(new TextBlock
-            {
-                Text = $"{CheckText.OverallLabel(result.Overall)}  {result.Name}",
-                FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-                Foreground = (Brush)Application.Current.Resources[result.Overall == "failed" ? "NgInkBrush" : "InkBrush"]
-            });
-            panel.Children.Add(new TextBlock { Text = CheckText.HttpLine(result), Foreground = (Brush)Application.Current.Resources["MutedBrush"], TextWrapping = TextWrapping.Wrap });
-            panel.Children.Add(new TextBlock { Text = CheckText.BodyLine(result.Body), Foreground = (Brush)Application.Current.Resources["MutedBrush"], TextWrapping = TextWrapping.Wrap });
-            panel.Children.Add(new TextBlock { Text = CheckText.ScreenshotLine(result.Screenshot), Foreground = (Brush)Application.Current.Resources["MutedBrush"], TextWrapping = TextWrapping.Wrap });
-            if (result.Screenshot.PathActual is { } path && File.Exists(path))
-            {
-                panel.Children.Add(new Image
-                {
-                    Source = new BitmapImage(new Uri(path)),
-                    Height = 180,
-                    Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform,
-                    HorizontalAlignment = HorizontalAlignment.Left
-                });
-            }
-            CaptureStrip.Children.Add(panel);
+            CaptureStrip.Children.Add(ResultWindow.SitePanel(result));
         }
     }
 
@@ -631,7 +611,7 @@ public sealed partial class MainWindow : Window
     {
         // Pre-increment, so this call's generation is always the newest when it starts.
         int generation = ++_previewGeneration;
-        string path = _services.Store.BaselinePngPath(siteId);
+        string path = _services.Store.BaselinePath(siteId);
         if (!File.Exists(path))
         {
             if (generation == _previewGeneration) ClearPreview();
