@@ -67,9 +67,10 @@ public sealed class LocalStore : IBaselineSource
     public void DeleteBaseline(string siteId)
     {
         // Windows throws when the baselines folder itself is missing, so the file is looked for first.
-        if (File.Exists(BaselinePath(siteId)))
+        var path = BaselinePath(siteId);
+        if (File.Exists(path))
         {
-            File.Delete(BaselinePath(siteId));
+            File.Delete(path);
         }
     }
 
