@@ -34,9 +34,11 @@ public sealed class CheckRunTests : IDisposable
         _server.Add("/ok", 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<p>ok</p>"));
         _server.Add("/moved", 302, null, [], location: "/new");
         _server.Add("/slow", 200, "text/plain", [], delayMs: 3000);
+        _server.Add("/stalled", 200, "text/plain", Encoding.UTF8.GetBytes("<p>"), stallMs: 3000);
         var closed = new Site { Id = "d", Name = "closed", Url = $"http://127.0.0.1:{TestSupport.FreePort()}/" };
 
-        var results = await RunAsync(new PngCapture(null), Site("a", "ok"), Site("b", "moved"), Site("c", "slow"), closed);
+        var results = await RunAsync(
+            new PngCapture(null), Site("a", "ok"), Site("b", "moved"), Site("c", "slow"), closed, Site("e", "stalled"));
 
         Assert.Equal(CheckStatuses.Ok, results[0].Overall);
         Assert.Equal(200, results[0].Http.Status);
@@ -45,6 +47,8 @@ public sealed class CheckRunTests : IDisposable
         Assert.Equal("HTTP がタイムアウトしました。", results[2].Http.Error);
         Assert.Null(results[2].Http.Status);
         Assert.StartsWith("通信に失敗しました。", results[3].Http.Error);
+        // The headers came at once, but the body stalls: the timeout still ends the fetch.
+        Assert.Equal("HTTP がタイムアウトしました。", results[4].Http.Error);
     }
 
     [Fact]

@@ -62,11 +62,14 @@ internal sealed class PngCapture(byte[]? png) : IPageCapture
     }
 }
 
-/// <summary>An HttpListener on 127.0.0.1 that answers each path with a status, headers, a body and an optional delay.</summary>
+/// <summary>
+/// An HttpListener on 127.0.0.1 that answers each path with a status, headers, a body, an optional
+/// delay, and an optional stall after the body's first bytes before the response ends.
+/// </summary>
 internal sealed class LocalWebServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly Dictionary<string, (int Status, string? ContentType, string? Location, byte[] Body, int DelayMs)> _routes = [];
+    private readonly Dictionary<string, (int Status, string? ContentType, string? Location, byte[] Body, int DelayMs, int StallMs)> _routes = [];
 
     public LocalWebServer()
     {
@@ -78,8 +81,8 @@ internal sealed class LocalWebServer : IDisposable
 
     public string Root { get; }
 
-    public void Add(string path, int status, string? contentType, byte[] body, string? location = null, int delayMs = 0)
-        => _routes[path] = (status, contentType, location, body, delayMs);
+    public void Add(string path, int status, string? contentType, byte[] body, string? location = null, int delayMs = 0, int stallMs = 0)
+        => _routes[path] = (status, contentType, location, body, delayMs, stallMs);
 
     public void Dispose() => _listener.Close();
 
@@ -98,7 +101,7 @@ internal sealed class LocalWebServer : IDisposable
             }
             _ = Task.Run(async () =>
             {
-                var (status, contentType, location, body, delayMs) = _routes[context.Request.Url!.AbsolutePath];
+                var (status, contentType, location, body, delayMs, stallMs) = _routes[context.Request.Url!.AbsolutePath];
                 await Task.Delay(delayMs);
                 var response = context.Response;
                 response.StatusCode = status;
@@ -107,11 +110,13 @@ internal sealed class LocalWebServer : IDisposable
                 try
                 {
                     await response.OutputStream.WriteAsync(body);
+                    await response.OutputStream.FlushAsync();
+                    await Task.Delay(stallMs);
                     response.Close();
                 }
                 catch (Exception)
                 {
-                    // The client gave up first (the timeout test).
+                    // The client gave up first (the timeout tests).
                 }
             });
         }
