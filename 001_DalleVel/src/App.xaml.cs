@@ -164,7 +164,7 @@ public partial class App : Application
         try
         {
             await WaitAsync(settings.StartupDelaySeconds, _startupCts.Token);
-            _progress.SetMessage("チェックを開始します");
+            _progress?.SetMessage("チェックを開始します");
 
             var sites = _services.Store.LoadSites();
             if (sites.Count == 0)
@@ -214,7 +214,7 @@ public partial class App : Application
                 return;
             }
 
-            _progress.SetMessage($"完了。異常が {failedCount} 件あります");
+            _progress?.SetMessage($"完了。異常が {failedCount} 件あります");
             ShowResults(results, mailNotice);
             // After the result window opens, the progress window closes without cancelling, and
             // the process stays alive for the result window.
