@@ -632,6 +632,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            if (generation != _previewGeneration) return;
             ClearPreview();
             PreviewHint.Text = $"基準画像を表示できません。 {ex.Message}";
             PreviewHint.Visibility = Visibility.Visible;
