@@ -268,7 +268,16 @@ public partial class App : Application
     {
         _progress?.SetMessage(mailNotice ?? message);
         var token = _startupCts?.Token ?? CancellationToken.None;
-        await Task.Delay(mailNotice == null ? 1500 : 4000, token);
+        try
+        {
+            await Task.Delay(mailNotice == null ? 1500 : 4000, token);
+        }
+        catch (OperationCanceledException)
+        {
+            // Closing the progress window cuts the notice short. This also runs inside
+            // RunStartup's catch blocks, where a thrown cancellation would end the process.
+        }
+
         ExitStartup();
     }
 
