@@ -110,7 +110,6 @@ internal sealed class LocalWebServer : IDisposable
                 try
                 {
                     await response.OutputStream.WriteAsync(body);
-                    await response.OutputStream.FlushAsync();
                     await Task.Delay(stallMs);
                     response.Close();
                 }
