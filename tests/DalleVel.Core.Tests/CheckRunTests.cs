@@ -13,7 +13,7 @@ public sealed class CheckRunTests : IDisposable
 {
     private readonly LocalWebServer _server = new();
     private readonly LocalStore _store = new(TestSupport.TempFolder());
-    private readonly AppSettings _settings = new() { HttpTimeoutSeconds = 1 };
+    private readonly AppSettings _settings = new() { HttpTimeoutSeconds = 2 };
 
     static CheckRunTests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
@@ -33,8 +33,8 @@ public sealed class CheckRunTests : IDisposable
     {
         _server.Add("/ok", 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<p>ok</p>"));
         _server.Add("/moved", 302, null, [], location: "/new");
-        _server.Add("/slow", 200, "text/plain", [], delayMs: 3000);
-        _server.Add("/stalled", 200, "text/plain", Encoding.UTF8.GetBytes("<p>"), stallMs: 3000);
+        _server.Add("/slow", 200, "text/plain", [], delayMs: 5000);
+        _server.Add("/stalled", 200, "text/plain", Encoding.UTF8.GetBytes("<p>"), stallMs: 5000);
         var closed = new Site { Id = "d", Name = "closed", Url = $"http://127.0.0.1:{TestSupport.FreePort()}/" };
 
         var results = await RunAsync(

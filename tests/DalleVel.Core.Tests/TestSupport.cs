@@ -105,6 +105,8 @@ internal sealed class LocalWebServer : IDisposable
                 await Task.Delay(delayMs);
                 var response = context.Response;
                 response.StatusCode = status;
+                // A reused connection here can stall for most of a second, past the tests' timeout.
+                response.KeepAlive = false;
                 if (contentType is not null) response.ContentType = contentType;
                 if (location is not null) response.RedirectLocation = location;
                 try
