@@ -188,7 +188,7 @@ public partial class App : Application
 
             var success = LastStatusFile.IsSuccess(results);
             var mailNotice = await SendStartupResultMailAsync(settings, status, success);
-            var failedCount = results.Count(result => result.Overall == "failed");
+            var failedCount = results.Count(result => result.Overall == CheckStatuses.Failed);
 
             if (success)
             {
@@ -253,10 +253,10 @@ public partial class App : Application
                     new SiteCheckResult
                     {
                         Name = "アプリ",
-                        Overall = "failed",
+                        Overall = CheckStatuses.Failed,
                         Http = new HttpCheckResult { Ok = false, Error = ex.Message },
-                        Body = new BodyCheckResult { Status = "skipped" },
-                        Screenshot = new ScreenshotCheckResult { Status = "skipped" },
+                        Body = new BodyCheckResult { Status = CheckStatuses.Skipped },
+                        Screenshot = new ScreenshotCheckResult { Status = CheckStatuses.Skipped },
                     },
                 ],
                 mailNotice);

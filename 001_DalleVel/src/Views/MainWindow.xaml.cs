@@ -462,13 +462,12 @@ public sealed partial class MainWindow : Window
 
     private void ShowRun(IReadOnlyList<SiteCheckResult> results)
     {
-        // Overall is compared as a string: "failed" marks a failure and "skipped" a disabled site.
-        int failed = results.Count(result => result.Overall == "failed");
+        int failed = results.Count(result => result.Overall == CheckStatuses.Failed);
         _services.Store.SaveLastStatus(LastStatusFile.ForResults(results, DateTime.Now));
         ShowResultCard();
         ResultSummary.Text = results.Count == 0
             ? "チェック対象のサイトがありません"
-            : results.All(result => result.Overall == "skipped")
+            : results.All(result => result.Overall == CheckStatuses.Skipped)
                 ? "有効なサイトがありません"
                 : failed == 0 ? $"{results.Count} 件を確認しました。異常はありません。" : $"{results.Count} 件中 {failed} 件が異常です。";
 

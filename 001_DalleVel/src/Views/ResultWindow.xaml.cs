@@ -40,7 +40,7 @@ public sealed partial class ResultWindow : Window
         {
             Text = $"{CheckText.OverallLabel(result.Overall)}  {result.Name}",
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = (Brush)Application.Current.Resources[result.Overall == "failed" ? "NgInkBrush" : "InkBrush"]
+            Foreground = (Brush)Application.Current.Resources[result.Overall == CheckStatuses.Failed ? "NgInkBrush" : "InkBrush"]
         });
         panel.Children.Add(new TextBlock { Text = CheckText.HttpLine(result), Foreground = (Brush)Application.Current.Resources["MutedBrush"], TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(new TextBlock { Text = CheckText.BodyLine(result.Body), Foreground = (Brush)Application.Current.Resources["MutedBrush"], TextWrapping = TextWrapping.Wrap });
