@@ -224,7 +224,7 @@ public partial class App : Application
         {
             if (!statusWritten)
             {
-                WriteLastStatus(LastStatusFile.ForFailure(DateTime.Now, "チェックが完了する前に終了しました"));
+                WriteLastStatus(LastStatusFile.ForFailure(DateTime.Now, LastStatusFile.CancelledReason));
             }
 
             ExitStartup();
