@@ -129,7 +129,7 @@ public static class ImageDiff
         {
             SizeMatches = true,
             HasComparablePixels = true,
-            MatchPercent = (double)bestMatch * 100.0 / bestCompared,
+            MatchPercent = bestMatch * 100.0 / bestCompared,
             BaselineWidth = width,
             BaselineHeight = height,
             ActualWidth = width,
