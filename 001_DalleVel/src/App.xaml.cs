@@ -298,10 +298,9 @@ public partial class App : Application
         _progress?.SetMessage("結果をメールで送っています");
         try
         {
-            var displayName = "サイト表示確認ツール（DalleVel）";
             // The send runs on a worker thread to keep the UI responsive. Any failure becomes a
             // notice and a mail log entry instead of ending the run.
-            await Task.Run(() => new SmtpResultMailer().Send(settings, displayName, statusBody, success));
+            await Task.Run(() => new SmtpResultMailer().Send(settings, AppIdentity.DisplayName, statusBody, success));
             return null;
         }
         catch (Exception ex)

@@ -47,7 +47,7 @@ public static class StartupRegistration
         shortcut.Arguments = "--startup";
         shortcut.WorkingDirectory = Path.GetDirectoryName(exePath);
         shortcut.WindowStyle = 1; // 通常ウィンドウ
-        shortcut.Description = "サイト表示確認ツール（DalleVel）";
+        shortcut.Description = AppIdentity.DisplayName;
         // ",0" selects the first icon resource in the executable.
         shortcut.IconLocation = exePath + ",0";
         shortcut.Save();
