@@ -484,13 +484,13 @@ public sealed partial class MainWindow : Window
         // With nothing selected there is nothing to save; true lets callers go on.
         if (SiteList.SelectedItem is not Site selected) return true;
 
-        Site test = ReadForm(selected, errors);
-        errors.AddRange(SettingsValidator.ValidateSite(test));
+        Site edited = ReadForm(selected, errors);
+        errors.AddRange(SettingsValidator.ValidateSite(edited));
         if (errors.Count > 0) return false;
 
         // Copied before the checks that follow, so those checks see the new values; on an error
         // below, the selected object still holds the form input.
-        Copy(test, selected);
+        Copy(edited, selected);
         // At this point selected is still pending, so PersistedSites lists only the saved sites.
         // With 2 already saved, a third is refused.
         if (_pendingIds.Contains(selected.Id) && !_services.Store.IsSiteLimitUnlocked() && PersistedSites().Count >= 2)
