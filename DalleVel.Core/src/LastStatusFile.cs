@@ -21,7 +21,9 @@ public static class LastStatusFile
     /// <summary>
     /// TIMESTAMP に使う形式。ローカル時刻、秒まで、オフセット表記なし。
     /// </summary>
-    public static string Timestamp(DateTime localNow) => localNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+    public const string TimestampFormat = "yyyyMMdd-HHmmss";
+
+    public static string Timestamp(DateTime localNow) => localNow.ToString(TimestampFormat, CultureInfo.InvariantCulture);
 
     /// <summary>
     /// 失敗サイトがなく、有効サイトが 1 件以上ある場合だけ成功とする。

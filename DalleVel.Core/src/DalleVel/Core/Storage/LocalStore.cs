@@ -106,7 +106,7 @@ public sealed class LocalStore : IBaselineSource
         var limit = localNow.AddDays(-retentionDays);
         foreach (var directory in Directory.GetDirectories(RunsDirectory))
         {
-            if (DateTime.TryParseExact(Path.GetFileName(directory), "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var started)
+            if (DateTime.TryParseExact(Path.GetFileName(directory), LastStatusFile.TimestampFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var started)
                 && started < limit)
             {
                 Directory.Delete(directory, true);
